@@ -5,6 +5,19 @@ namespace SmartClass_Student_UPDATER.Tests
 {
     public class ServiceTests
     {
+        /// <summary>
+        /// Runs an update whose target is missing while its ".old" backup is there, with the
+        /// service stopped, and returns the target's path.
+        /// </summary>
+        private static string RunWithOnlyBackup(UpdaterRun run, string startType)
+        {
+            run.RegisterService("STOPPED", startType);
+            string target = run.PathOf("agent");
+            File.Move(run.WriteAgent("agent", "backup"), target + ".old");
+            run.Run(run.WriteAgent("new", "new"), target);
+            return target;
+        }
+
         [Fact]
         public void UpdateReplacesTargetRunsFinishStepAndStartsService()
         {
@@ -35,11 +48,7 @@ namespace SmartClass_Student_UPDATER.Tests
         {
             using (UpdaterRun run = new UpdaterRun())
             {
-                run.RegisterService("STOPPED", "AUTO_START");
-                string target = run.PathOf("agent");
-                File.Move(run.WriteAgent("agent", "backup"), target + ".old");
-
-                run.Run(run.WriteAgent("new", "new"), target);
+                string target = RunWithOnlyBackup(run, "AUTO_START");
 
                 Assert.Matches("ERROR : .*Target not found", run.Log);
                 Assert.Contains("# backup", File.ReadAllText(target));
@@ -57,11 +66,7 @@ namespace SmartClass_Student_UPDATER.Tests
         {
             using (UpdaterRun run = new UpdaterRun())
             {
-                run.RegisterService("STOPPED", "DISABLED");
-                string target = run.PathOf("agent");
-                File.Move(run.WriteAgent("agent", "backup"), target + ".old");
-
-                run.Run(run.WriteAgent("new", "new"), target);
+                string target = RunWithOnlyBackup(run, "DISABLED");
 
                 Assert.Contains("SERVICE START AFTER UPDATE RETRY", run.Log);
                 Assert.Contains("SERVICE CONFIG AFTER START FAILURE | BINARY=" + target + " | START=4   DISABLED | USER=LocalSystem", run.Log);
