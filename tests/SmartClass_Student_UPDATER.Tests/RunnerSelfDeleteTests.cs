@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Threading;
 using Xunit;
 
 namespace SmartClass_Student_UPDATER.Tests
@@ -20,11 +19,7 @@ namespace SmartClass_Student_UPDATER.Tests
                     Assert.True(run.Start(runner).WaitForExit(60000));
                     Assert.Contains("RUNNER SELF DELETE SCHEDULE : " + runner, run.Log);
 
-                    for (int i = 0; i < 100 && File.Exists(runner); i++)
-                    {
-                        Thread.Sleep(100);
-                    }
-
+                    UpdaterRun.WaitUntil(() => !File.Exists(runner));
                     Assert.False(File.Exists(runner));
                     Assert.True(File.Exists(UpdaterRun.Updater));
                 }

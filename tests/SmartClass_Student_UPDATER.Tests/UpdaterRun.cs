@@ -46,9 +46,17 @@ namespace SmartClass_Student_UPDATER.Tests
             get { return File.ReadAllText(LogPath); }
         }
 
+        /// <summary>
+        /// The stand-in sc.exe's file for the agent's service, named after the service.
+        /// </summary>
+        private string ServicePath
+        {
+            get { return PathOf("services/SmartClass Student Agent"); }
+        }
+
         internal string ServiceFile
         {
-            get { return File.ReadAllText(PathOf("services/SmartClass Student Agent")); }
+            get { return File.ReadAllText(ServicePath); }
         }
 
         internal string PathOf(string name)
@@ -58,7 +66,7 @@ namespace SmartClass_Student_UPDATER.Tests
 
         internal void RegisterService(string state, string startType)
         {
-            File.WriteAllText(PathOf("services/SmartClass Student Agent"), "STATE=" + state + "\nSTART_TYPE=" + startType
+            File.WriteAllText(ServicePath, "STATE=" + state + "\nSTART_TYPE=" + startType
                 + "\nBINARY_PATH_NAME=" + PathOf("agent") + "\nSERVICE_START_NAME=LocalSystem\n");
         }
 
@@ -100,13 +108,20 @@ namespace SmartClass_Student_UPDATER.Tests
             Assert.True(Start(Updater, args).WaitForExit(150000), "the updater did not exit");
         }
 
-        internal void WaitForLog(string text)
+        /// <summary>
+        /// Polls the condition every 100 ms for up to 10 seconds.
+        /// </summary>
+        internal static void WaitUntil(Func<bool> condition)
         {
-            for (int i = 0; i < 100 && !(File.Exists(LogPath) && Log.Contains(text)); i++)
+            for (int i = 0; i < 100 && !condition(); i++)
             {
                 Thread.Sleep(100);
             }
+        }
 
+        internal void WaitForLog(string text)
+        {
+            WaitUntil(() => File.Exists(LogPath) && Log.Contains(text));
             Assert.Contains(text, Log);
         }
 
